@@ -185,7 +185,7 @@ public sealed class Tracker
         {
             if (_upperArmed && cfg.UpperOn)
                 _db.AddAlert("upper", 1, $"Battery at {r.Pct:0}%: unplug now",
-                    $"The charge has reached your {cfg.Upper}% limit. Unplugging the charger now is kinder to the battery.", ttl: 1800);
+                    $"The charge has reached your {cfg.Upper}% limit. Unplugging the charger now is kinder to the battery.", cooldownSec: 1800);
             _upperArmed = false;
         }
         else if (!r.OnAc || r.Pct < cfg.Upper - 1) _upperArmed = true;
@@ -195,7 +195,7 @@ public sealed class Tracker
             if (_lowerArmed && cfg.LowerOn)
                 _db.AddAlert("lower", 1, $"Battery at {r.Pct:0}%: plug in",
                     $"The charge has fallen to your {cfg.Lower}% limit.{(r.EtaSec is long e ? " About " + Fmt.Span(e) + " left." : "")}"
-                    , ttl: 1800);
+                    , cooldownSec: 1800);
             _lowerArmed = false;
         }
         else if (r.OnAc || r.Pct > cfg.Lower + 1) _lowerArmed = true;
@@ -204,6 +204,6 @@ public sealed class Tracker
         // below the limit.
         if (cfg.HealthOn && Health.Pct(r.FullMwh, r.DesignMwh) is double hp && hp < cfg.Health)
             _db.AddAlert("health", 2, $"Battery health is down to {hp:0}%",
-                $"A full charge now holds {Fmt.Wh(r.FullMwh)} of the original {Fmt.Wh(r.DesignMwh)}, which is below your {cfg.Health}% limit. Plan a replacement.", ttl: 2_592_000);
+                $"A full charge now holds {Fmt.Wh(r.FullMwh)} of the original {Fmt.Wh(r.DesignMwh)}, which is below your {cfg.Health}% limit. Plan a replacement.", cooldownSec: 2_592_000);
     }
 }
