@@ -35,6 +35,13 @@ public static class BatState {
 }
 
 /// <summary>
+/// Session kinds as stored in the sessions table: the BatState code the session ran in.
+/// </summary>
+public static class SessionKind {
+    public const int Charge = BatState.Charging, Discharge = BatState.Discharging;
+}
+
+/// <summary>
 /// A battery reading in readable units: charge, state, power, voltage, capacities, cycle count,
 /// time remaining, and the battery's name, chemistry and source.
 /// </summary>
