@@ -43,7 +43,7 @@ public sealed class SettingsPage : PageBase
         };
 
         var licence = Kit.Stack(8,
-            Kit.T("Volt is free", 18, Kit.Accent, bold: true),
+            Kit.T("Volt is free", 18, Kit.Accent, b: true),
             Kit.T("No trial, no licence, nothing locked. It comes from Bratavio, which makes small, " +
                 "honest Windows apps.", 13, Kit.Dim, false, true),
             Kit.Link("See the other apps at bratavioapps.com", () => Kit.Open(Store.SiteUrl)));
