@@ -40,8 +40,8 @@ public sealed class SimulatedBattery : IBatterySource
         // On mains the cell is either charging or resting full; off mains it runs down.
         _state = !_onAc ? BatState.Discharging : last!.State == BatState.Charging ? BatState.Charging : BatState.Idle;
         _draw = 6 + _rnd.NextDouble() * 6;
-        _plugAt = 10 + _rnd.NextDouble() * 25;
-        _rest = 600 + _rnd.NextDouble() * 3000;
+        _plugAt = PlugLevel();
+        _rest = RestSec();
     }
 
     public Reading Read(long now)
@@ -71,6 +71,12 @@ public sealed class SimulatedBattery : IBatterySource
         };
     }
 
+    /// <summary>Where the charger goes in: somewhere between 10% and 35%.</summary>
+    double PlugLevel() => 10 + _rnd.NextDouble() * 25;
+
+    /// <summary>How long it rests full on mains before it is unplugged: 10 to 60 minutes.</summary>
+    double RestSec() => 600 + _rnd.NextDouble() * 3000;
+
     /// <summary>Full rate up to 80%, then tapering towards a trickle at 100%.</summary>
     double ChargeWatts() => _pct < 80 ? MaxChargeWatts : 3 + (MaxChargeWatts - 3) * (100 - _pct) / 20;
 
@@ -89,10 +95,10 @@ public sealed class SimulatedBattery : IBatterySource
                 break;
             case BatState.Charging:
                 _pct += ChargeWatts() * dt / 3.6 / _full * 100;
-                if (_pct >= 100) { _pct = 100; _state = BatState.Idle; _rest = 600 + _rnd.NextDouble() * 3000; }
+                if (_pct >= 100) { _pct = 100; _state = BatState.Idle; _rest = RestSec(); }
                 break;
             default:
-                if ((_rest -= dt) <= 0) { _state = BatState.Discharging; _onAc = false; _plugAt = 10 + _rnd.NextDouble() * 25; }
+                if ((_rest -= dt) <= 0) { _state = BatState.Discharging; _onAc = false; _plugAt = PlugLevel(); }
                 break;
         }
         // Never below a fifth of the design capacity, the lowest health Sim accepts.
