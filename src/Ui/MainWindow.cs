@@ -31,6 +31,8 @@ public sealed class MainWindow : Window
         foreach (var page in _pages) _list.Items.Add(page.Title);
         _list.SelectionChanged += (_, _) =>
         {
+            // Ctrl+click on the chosen page clears the selection; the page on show stays.
+            if (_list.SelectedIndex < 0) return;
             var page = _pages[_list.SelectedIndex];
             _view.Content = page;
             page.Shown();
