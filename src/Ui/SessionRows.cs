@@ -25,7 +25,7 @@ internal static class SessionRows
         // The colour callback indexes sessions by row, so rows must stay in the list's order.
         table.SetRows(sessions.Select(s => new[]
         {
-            s.Kind == 1 ? "Charge" : "Discharge",
+            s.Kind == SessionKind.Charge ? "Charge" : "Discharge",
             Fmt.Local(s.Start).ToString("ddd d MMM, HH:mm"),
             s.Id == latest && now - s.End < 150 ? "in progress" : Fmt.Local(s.End).ToString("HH:mm"),
             Fmt.Span(s.Seconds),
@@ -33,7 +33,7 @@ internal static class SessionRows
             (s.Change > 0 ? "+" : s.Change < 0 ? "−" : "") + System.Math.Abs(s.Change).ToString("0") + "%",
             Fmt.Watts(s.AvgWatts)
         }).ToList(),
-            (r, c) => c == 0 ? (sessions[r].Kind == 1 ? Kit.Good : Kit.Accent) : null, empty);
+            (r, c) => c == 0 ? (sessions[r].Kind == SessionKind.Charge ? Kit.Good : Kit.Accent) : null, empty);
     }
 
     /// <summary>Shows an estimated life tile, or says it cannot yet if there is no estimate.</summary>

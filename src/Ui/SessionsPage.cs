@@ -71,8 +71,8 @@ public sealed class SessionsPage : PageBase
         // same figure in every period.
         SessionRows.ShowLife(_life, LifeEstimate.From(App.Data.Sessions(to - 7 * 86400L, to)));
 
-        var discharges = list.Where(s => s.Kind == 2).ToList();
-        var charges = list.Where(s => s.Kind == 1).ToList();
+        var discharges = list.Where(s => s.Kind == SessionKind.Discharge).ToList();
+        var charges = list.Where(s => s.Kind == SessionKind.Charge).ToList();
 
         // Sessions are weighted by how long they ran, or five short
         // discharges would carry the same weight as one all night.
