@@ -99,7 +99,7 @@ CREATE TABLE IF NOT EXISTS alerts (id INTEGER PRIMARY KEY AUTOINCREMENT, ts INTE
         // With bucketSec above 0, ts is floored to a multiple of the bucket by integer division,
         // so with 300 a row at 1000 lands in the 900 bucket. Each watts column averages only rows
         // in its own state, so a bucket with no charging rows reads NaN for charging watts.
-        var bucket = bucketSec > 0
+        var sql = bucketSec > 0
             ? "SELECT ts / @b * @b AS bucket, avg(pct), avg(ac), avg(CASE WHEN state = 1 THEN watts END), avg(CASE WHEN state = 2 THEN watts END), avg(volts) FROM samples WHERE ts >= @from AND ts <= @to GROUP BY bucket ORDER BY bucket"
             : "SELECT ts, pct, ac, CASE WHEN state = 1 THEN watts END, CASE WHEN state = 2 THEN watts END, volts FROM samples WHERE ts >= @from AND ts <= @to ORDER BY ts";
         var ts = new List<long>();
@@ -107,7 +107,7 @@ CREATE TABLE IF NOT EXISTS alerts (id INTEGER PRIMARY KEY AUTOINCREMENT, ts INTE
         lock (_gate) {
             // @b is always bound, even when the raw query ignores it; Math.Max keeps it at 1 or
             // more, so the division never sees zero.
-            using var c = Cmd(bucket, ("@from", from), ("@to", to), ("@b", Math.Max(1, bucketSec)));
+            using var c = Cmd(sql, ("@from", from), ("@to", to), ("@b", Math.Max(1, bucketSec)));
             using var r = c.ExecuteReader();
             while (r.Read()) {
                 ts.Add(r.GetInt64(0));
