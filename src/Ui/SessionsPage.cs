@@ -47,7 +47,7 @@ public sealed class SessionsPage : PageBase
     {
         var to = Fmt.Now;
         // Zero days means the whole history, so the period starts at 0 rather than a week or a
-        // month back. Seven days ends at now minus 604,800 seconds.
+        // month back. Seven days starts at now minus 604,800 seconds.
         return (_days == 0 ? 0 : to - _days * 86400L, to);
     }
 
